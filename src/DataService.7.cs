@@ -1,5 +1,6 @@
 #region
 
+using System.IO;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using Velnodex.Classes;
@@ -11,5 +12,24 @@ using Newtonsoft.Json;
 
 namespace Velnodex.Model {
     public partial class DataService : IDataService {
+        /// <summary>
+        /// The update json loaded by GetLauncherUpdates or GetCoreUpdateFiles.
+        /// </summary>
+        private string m_UpdateJson;
+
+        /// <summary>
+        /// Checks if a file is in use.
+        /// </summary>
+        /// <param name="file">The file to check.</param>
+        /// <returns>True if the file cannot be opened for exclusive use, false otherwise.</returns>
+        private static bool IsFileLocked(FileInfo file) {
+            try {
+                using (file.Open(FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {
+                    return false;
+                }
+            } catch (IOException) {
+                return true;
+            }
+        }
     }
 }

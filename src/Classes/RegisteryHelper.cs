@@ -1,0 +1,15 @@
+using Microsoft.Win32;
+
+namespace Velnodex.Classes
+{
+    public static class RegisteryHelper
+    {
+        /// <summary>
+        /// Reads a registry value; default(T) when the key or the value is missing.
+        /// </summary>
+        public static T GetValue<T>(string key, string valueName)
+        {
+            return (T)Registry.GetValue(key, valueName, default(T));
+        }
+    }
+}
