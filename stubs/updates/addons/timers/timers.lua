@@ -1,0 +1,2 @@
+-- timers: shows countdown timers.
+print("timers 2.0 loaded")
