@@ -32,11 +32,11 @@ namespace Velnodex.Model
                     // Attempt to parse the json information..
                     var plugins = new List<Plugin>();
 
-                    // Parsed as dynamic, so a missing "velnodex.projects.plugin" path or a missing
+                    // Parsed as dynamic, so a missing "projects.velnodex.plugin" path or a missing
                     // name only shows up as an exception at run time.
                     dynamic data = JsonConvert.DeserializeObject(this.m_UpdateJson);
                     // Each entry is a JSON property, so its fields are read through Value.
-                    foreach (var project in data.velnodex.projects.plugin)
+                    foreach (var project in data.projects.velnodex.plugin)
                     {
                         // Setup our plugin data..
                         var plugin_name = project.Value.name.ToString();

@@ -5,7 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Velnodex.Model;
 using Xunit;
 
 namespace Velnodex.Tests
@@ -57,12 +59,16 @@ namespace Velnodex.Tests
         }
 
         /// <summary>
-        /// Serves update.json with the given addons and plugins, and an empty core file list.
+        /// Serves update.json with the given addons and plugins and an empty core file list, and returns a
+        /// DataService that has loaded it.
         /// </summary>
-        public void ServeUpdateJson(object addon, object plugin)
+        public async Task<DataService> LoadedDataService(object addon, object plugin)
         {
             var core = ServeJson("core.json", new { project_path = "http://updates.example/core", files = new object[0] });
             ServeJson("update.json", new { projects = new { velnodex = new { core = new { ashitav2 = new { json = core } }, addon, plugin } } });
+            var dataService = new DataService();
+            await dataService.GetCoreUpdateFiles();
+            return dataService;
         }
 
         public static string Md5(string text)

@@ -17,14 +17,6 @@ namespace Velnodex.Tests
             m_Server = server;
         }
 
-        private async Task<DataService> LoadedDataService(object addon = null, object plugin = null)
-        {
-            m_Server.ServeUpdateJson(addon, plugin);
-            var dataService = new DataService();
-            await dataService.GetCoreUpdateFiles();
-            return dataService;
-        }
-
         [Fact]
         public async Task LauncherUpdatesListChangedFilesForTheUpdatesFolder()
         {
@@ -79,11 +71,11 @@ namespace Velnodex.Tests
         {
             Assert.Empty(await new DataService().GetAvailableAddons());
 
-            var dataService = await LoadedDataService(addon: new
+            var dataService = await m_Server.LoadedDataService(new
             {
                 b = new { name = "zeta", description = "", homepage = "", time = 2, json = "" },
                 a = new { name = "alpha", description = "", homepage = "", time = 1, json = "" }
-            });
+            }, null);
             UpdateServer.Install(Path.Combine("Scripts", "addons", "alpha", "alpha.lua"), "");
             Directory.CreateDirectory(Path.Combine(UpdateServer.BaseDirectory, "Scripts", "addons", "zeta"));
 
@@ -96,7 +88,7 @@ namespace Velnodex.Tests
         [Fact]
         public async Task AddonUpdatesStayInsideTheAddonsFolder()
         {
-            var dataService = await LoadedDataService();
+            var dataService = await m_Server.LoadedDataService(null, null);
             var manifest = m_Server.ServeJson("alpha.json", new
             {
                 project_path = "http://updates.example/alpha",
@@ -118,7 +110,7 @@ namespace Velnodex.Tests
         [Fact]
         public async Task PluginUpdatesTakeOnlyReleaseFilesInsideTheApplicationFolder()
         {
-            var dataService = await LoadedDataService();
+            var dataService = await m_Server.LoadedDataService(null, null);
             var manifest = m_Server.ServeJson("clock.json", new
             {
                 project_path = "http://updates.example/clock",
