@@ -5,7 +5,7 @@ namespace Velnodex.Classes
     public static class RegisteryHelper
     {
         /// <summary>
-        /// Reads a registry value; default(T) when the key or the value is missing.
+        /// Reads a registry value; default(T) when the key holds no such value.
         /// </summary>
         public static T GetValue<T>(string key, string valueName)
         {
