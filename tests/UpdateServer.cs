@@ -47,9 +47,7 @@ namespace Velnodex.Tests
         /// </summary>
         public string Serve(string path, string text)
         {
-            var file = Path.Combine(Folder, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, text);
+            Write(Folder, path, text);
             return "http://updates.example/" + path;
         }
 
@@ -82,7 +80,12 @@ namespace Velnodex.Tests
         /// </summary>
         public static string Install(string path, string text)
         {
-            var file = Path.Combine(BaseDirectory, path);
+            return Write(BaseDirectory, path, text);
+        }
+
+        private static string Write(string folder, string path, string text)
+        {
+            var file = Path.Combine(folder, path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, text);
             return file;
