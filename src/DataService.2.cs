@@ -53,6 +53,9 @@ namespace Velnodex.Model
                         var newUpdate = new UpdateFile();
                         newUpdate.FileName = file.name;
                         newUpdate.LocalFile = string.Format("{0}{1}", AppDomain.CurrentDomain.BaseDirectory, file.path);
+                        // Entries whose path leads outside the application folder are skipped..
+                        if (!IsInsideBaseDirectory(newUpdate.LocalFile))
+                            continue;
                         newUpdate.LocalChecksum = "";
                         newUpdate.RemoteFile = string.Format("{0}/{1}", json.project_path, file.path);
                         newUpdate.RemoteChecksum = file.hash;
@@ -67,9 +70,10 @@ namespace Velnodex.Model
                             var md5Buffer = File.ReadAllBytes(localUpdate.LocalFile);
 
                             // Grab a hash of the local file..
+                            using (var md5 = MD5.Create())
                             using (var ms = new BufferedStream(new MemoryStream(md5Buffer)))
                             {
-                                var hash = MD5.Create().ComputeHash(ms);
+                                var hash = md5.ComputeHash(ms);
                                 localUpdate.LocalChecksum = string.Join("", hash.Select(x => x.ToString("X2")));
                             }
                         }

@@ -39,10 +39,10 @@ namespace Velnodex.Model
                         Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates"));
 
                     //Download the update file..
-                    WebClient client = new WebClient();
                     // The manifest is written to updates under its own file name, so a later
                     // download of the same name overwrites it.
-                    client.DownloadFile(addon.UpdateFile, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", filename));
+                    using (WebClient client = new WebClient())
+                        client.DownloadFile(addon.UpdateFile, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", filename));
 
                     //Parse the update information..
                     var files = new List<UpdateFile>();

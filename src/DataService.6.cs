@@ -53,8 +53,8 @@ namespace Velnodex.Model {
                         Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates"));
                     }
 
-                    var wc = new WebClient();
-                    wc.DownloadFile(plugin.UpdateFile, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", file));
+                    using (var wc = new WebClient())
+                        wc.DownloadFile(plugin.UpdateFile, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", file));
 
                     var updates = new List<UpdateFile>();
                     // The manifest is read back from the saved copy in "updates", so a stale copy
@@ -89,8 +89,8 @@ namespace Velnodex.Model {
                         var fi = update;
                         if (File.Exists(fi.LocalFile)) {
                             byte[] md5data = File.ReadAllBytes(fi.LocalFile);
+                            using (var sha1 = System.Security.Cryptography.MD5.Create())
                             using (var bs = new BufferedStream(new MemoryStream(md5data))) {
-                                var sha1 = System.Security.Cryptography.MD5.Create();
                                 var hash = sha1.ComputeHash(bs);
                                 fi.LocalChecksum = string.Join("", hash.Select(x => x.ToString("X2")));
                             }

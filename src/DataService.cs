@@ -23,15 +23,16 @@ namespace Velnodex.Model
                     if (!Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates")))
                         Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates"));
 
-                    var client = new WebClient();
+                    using (var client = new WebClient())
+                    {
+                        // Download the main update file..
+                        client.DownloadFile("http://update.launcher.example/update.json", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", "update.json"));
+                        m_UpdateJson = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", "update.json"));
 
-                    // Download the main update file..
-                    client.DownloadFile("http://update.launcher.example/update.json", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", "update.json"));
-                    m_UpdateJson = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", "update.json"));
-
-                    // Download the launcher update file..
-                    dynamic root = JsonConvert.DeserializeObject(m_UpdateJson);
-                    client.DownloadFile(root.projects.velnodex.launcher.launcher.json.ToString(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", "launcher.json"));
+                        // Download the launcher update file..
+                        dynamic root = JsonConvert.DeserializeObject(m_UpdateJson);
+                        client.DownloadFile(root.projects.velnodex.launcher.launcher.json.ToString(), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", "launcher.json"));
+                    }
                     dynamic launcher = JsonConvert.DeserializeObject(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", "launcher.json")));
 
                     foreach (dynamic file in launcher.files)
@@ -49,9 +50,10 @@ namespace Velnodex.Model
 
                         if (File.Exists(String.Format("{0}{1}", AppDomain.CurrentDomain.BaseDirectory, file.path)))
                         {
+                            using (var md5 = System.Security.Cryptography.MD5.Create())
                             using (BufferedStream bs = new BufferedStream(File.OpenRead(String.Format("{0}{1}", AppDomain.CurrentDomain.BaseDirectory, file.path)), 52428800))
                             {
-                                byte[] hash = System.Security.Cryptography.MD5.Create().ComputeHash(bs);
+                                byte[] hash = md5.ComputeHash(bs);
                                 local.LocalChecksum = string.Join("", hash.Select(x => x.ToString("x2")));
                             }
                         }

@@ -58,7 +58,10 @@ namespace Velnodex.Model
             var httpResponse = response as HttpWebResponse;
 
             if (httpResponse == null || httpResponse.StatusCode != HttpStatusCode.OK)
+            {
+                response?.Close();
                 return;
+            }
 
             var stream = httpResponse.GetResponseStream();
 

@@ -39,7 +39,7 @@ namespace Velnodex.Model
         protected void RaisePropertyChanged(string property)
         {
             if (string.IsNullOrEmpty(property))
-                throw new ArgumentNullException(property);
+                throw new ArgumentNullException(nameof(property));
 
             OnPropertyChanged(property);
         }

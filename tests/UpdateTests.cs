@@ -42,7 +42,7 @@ namespace Velnodex.Tests
         }
 
         [Fact]
-        public async Task CoreUpdatesLeaveOutIgnoredAndLockedFiles()
+        public async Task CoreUpdatesLeaveOutIgnoredLockedAndOutsideFiles()
         {
             var core = m_Server.ServeJson("core.json", new
             {
@@ -51,7 +51,8 @@ namespace Velnodex.Tests
                 {
                     new { name = "readme", path = "/core-readme", hash = "0" },
                     new { name = "changed.txt", path = "/core-changed.txt", hash = UpdateServer.Md5("new") },
-                    new { name = "locked.txt", path = "/core-locked.txt", hash = UpdateServer.Md5("new") }
+                    new { name = "locked.txt", path = "/core-locked.txt", hash = UpdateServer.Md5("new") },
+                    new { name = "escape.txt", path = "/../escape.txt", hash = "0" }
                 }
             });
             m_Server.ServeJson("update.json", new { projects = new { velnodex = new { core = new { ashitav2 = new { json = core } } } } });
