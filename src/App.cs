@@ -64,7 +64,10 @@ namespace Velnodex
             {
                 var task = new DownloadTask(null, CancellationToken.None, file);
                 task.DoTask();
-                Console.WriteLine("Downloaded {0} to {1} ({2:0.##} KB)", file.FileName, file.LocalFile, task.Progress);
+                if (System.IO.File.Exists(file.LocalFile))
+                    Console.WriteLine("Downloaded {0} to {1} ({2:0.##} KB)", file.FileName, file.LocalFile, task.Progress);
+                else
+                    Console.WriteLine("Could not download {0} from {1}", file.FileName, file.RemoteFile);
             }
         }
 
