@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
-using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -43,7 +42,7 @@ namespace Velnodex.Model
                     json = JsonConvert.DeserializeObject(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates", "core.json")));
 
                     // Loop the files that need to be checked..
-                    foreach (dynamic file in (IEnumerable)json.files)
+                    foreach (dynamic file in json.files)
                     {
                         // Skip ignored files..
                         if (m_IgnoredFiles.Contains(file.name.ToString().ToLower()))
@@ -60,31 +59,28 @@ namespace Velnodex.Model
                         newUpdate.RemoteFile = string.Format("{0}/{1}", json.project_path, file.path);
                         newUpdate.RemoteChecksum = file.hash;
 
-                        // Get a reference to the file..
-                        var localUpdate = newUpdate;
-
                         // Check if the local file exists..
-                        if (File.Exists(localUpdate.LocalFile))
+                        if (File.Exists(newUpdate.LocalFile))
                         {
                             // Read the file into the buffer..
-                            var md5Buffer = File.ReadAllBytes(localUpdate.LocalFile);
+                            var md5Buffer = File.ReadAllBytes(newUpdate.LocalFile);
 
                             // Grab a hash of the local file..
                             using (var md5 = MD5.Create())
                             using (var ms = new BufferedStream(new MemoryStream(md5Buffer)))
                             {
                                 var hash = md5.ComputeHash(ms);
-                                localUpdate.LocalChecksum = string.Join("", hash.Select(x => x.ToString("X2")));
+                                newUpdate.LocalChecksum = string.Join("", hash.Select(x => x.ToString("X2")));
                             }
                         }
 
                         // Check if the files are valid..
-                        if (string.Equals(localUpdate.LocalChecksum, localUpdate.RemoteChecksum, StringComparison.InvariantCultureIgnoreCase))
+                        if (string.Equals(newUpdate.LocalChecksum, newUpdate.RemoteChecksum, StringComparison.InvariantCultureIgnoreCase))
                         {
                             // This file is the exact same. No need to update it..
                             continue;
                         }
-                        else if (File.Exists(localUpdate.LocalFile) && IsFileLocked(new FileInfo(localUpdate.LocalFile)))
+                        else if (File.Exists(newUpdate.LocalFile) && IsFileLocked(new FileInfo(newUpdate.LocalFile)))
                         {
                             // Add the conflicted file..
                             conflicts.Add((string)file.path);
@@ -92,7 +88,7 @@ namespace Velnodex.Model
                         else
                         {
                             // The file needs to be updated..
-                            updates.Add(localUpdate);
+                            updates.Add(newUpdate);
                         }
                     }
 

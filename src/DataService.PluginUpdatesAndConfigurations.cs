@@ -30,7 +30,7 @@ namespace Velnodex.Model {
         /// <param name="plugin">The plugin to obtain the update files for.</param>
         /// <returns>The list of update files. (NULL on error)</returns>
         public Task<List<UpdateFile>> GetPluginUpdateFiles(Plugin plugin) {
-            return Task.Run(new Func<List<UpdateFile>>(() => {
+            return Task.Run(() => {
                 try {
                     var noUpdates = new List<string>();
                     // The update json is expected to be loaded before this is called; an empty
@@ -78,7 +78,7 @@ namespace Velnodex.Model {
                         // Drops the leading "/release" (8 characters) so "/release/plugins/x.dll"
                         // maps to "<base>/plugins/x.dll"; the base directory already ends in a
                         // separator, so the remaining leading slash joins directly.
-                        update.LocalFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "") + ((string)item.path).Remove(0, 8);
+                        update.LocalFile = AppDomain.CurrentDomain.BaseDirectory + ((string)item.path).Remove(0, 8);
                         // The manifest path can contain ".." segments, so entries whose full path
                         // falls outside the application folder are skipped rather than written.
                         if (!IsInsideBaseDirectory(update.LocalFile))
@@ -86,26 +86,25 @@ namespace Velnodex.Model {
                         update.RemoteChecksum = item.hash;
                         update.RemoteFile = String.Format("{0}/{1}", json.project_path, item.path);
 
-                        var fi = update;
-                        if (File.Exists(fi.LocalFile)) {
-                            byte[] md5data = File.ReadAllBytes(fi.LocalFile);
-                            using (var sha1 = System.Security.Cryptography.MD5.Create())
+                        if (File.Exists(update.LocalFile)) {
+                            byte[] md5data = File.ReadAllBytes(update.LocalFile);
+                            using (var md5 = System.Security.Cryptography.MD5.Create())
                             using (var bs = new BufferedStream(new MemoryStream(md5data))) {
-                                var hash = sha1.ComputeHash(bs);
-                                fi.LocalChecksum = string.Join("", hash.Select(x => x.ToString("X2")));
+                                var hash = md5.ComputeHash(bs);
+                                update.LocalChecksum = string.Join("", hash.Select(x => x.ToString("X2")));
                             }
                         }
 
                         // A missing local file leaves LocalChecksum empty, so it never matches and
                         // the file is always queued.
-                        if (String.Equals(fi.LocalChecksum, fi.RemoteChecksum, StringComparison.InvariantCultureIgnoreCase))
+                        if (String.Equals(update.LocalChecksum, update.RemoteChecksum, StringComparison.InvariantCultureIgnoreCase))
                             continue;
 
                         // Attempt to check if the file is locked..
-                        if (File.Exists(fi.LocalFile) && IsFileLocked(new FileInfo(fi.LocalFile))) {
+                        if (File.Exists(update.LocalFile) && IsFileLocked(new FileInfo(update.LocalFile))) {
                             noUpdates.Add((string)item.path);
                         } else {
-                            updates.Add(fi);
+                            updates.Add(update);
                         }
                     }
 
@@ -122,7 +121,7 @@ namespace Velnodex.Model {
                     App.ShowException(ex);
                     return new List<UpdateFile>();
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -313,7 +312,7 @@ namespace Velnodex.Model {
         /// </summary>
         /// <returns>True if yes, false if not.</returns>
         public Task<bool> HasProperDotNetFrameworkVersion() {
-            return Task.Run<bool>(new Func<bool>(() => {
+            return Task.Run<bool>(() => {
                 try {
                     int version = RegisteryHelper.GetValue<int>(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full", "Release");
                     // 379893 is the lowest registry Release value for .NET Framework 4.5.2; later
@@ -323,7 +322,7 @@ namespace Velnodex.Model {
                     // A missing key or unreadable value is treated as not installed.
                     return false;
                 }
-            }));
+            });
         }
     }
 }

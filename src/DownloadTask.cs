@@ -87,7 +87,7 @@ namespace Velnodex.Model
                     var total = 0;
                     int read;
 
-                    while ((read = stream.Read(buffer, 0, 1024)) > 0 && !CancelToken.IsCancellationRequested)
+                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0 && !CancelToken.IsCancellationRequested)
                     {
                         localStream.Write(buffer, 0, read);
                         total += read;
